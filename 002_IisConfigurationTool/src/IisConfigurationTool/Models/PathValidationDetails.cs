@@ -1,0 +1,10 @@
+namespace IisConfigurationTool.Models
+{
+    /// <summary>
+    /// Holds file names used when checking an install path.
+    /// </summary>
+    public class PathValidationDetails
+    {
+        public string[] FileArray { get; set; }
+    }
+}
