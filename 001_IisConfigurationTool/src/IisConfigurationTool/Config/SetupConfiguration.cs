@@ -32,6 +32,7 @@ namespace IisConfigurationTool.Config
                     SiteName = "SmarterMail",
                     DefaultPort = 9998,
                     Hostname = "",
+                    PathValidationDetails = new PathValidationDetails { FileArray = new[] { @"Interface\output\site.js", @"Interface\output\all.min.css", @"Interface\app\root\main.html" } },
                 };
             }
         }
@@ -71,6 +72,7 @@ namespace IisConfigurationTool.Config
                     SiteName = "SmarterTrack",
                     DefaultPort = 9996,
                     Hostname = "",
+                    PathValidationDetails = new PathValidationDetails { FileArray = new[] { @"dist\js\common.min.js", @"App_Data\MasterPageList.txt", @"web.config" } },
                 };
             }
         }
@@ -91,6 +93,7 @@ namespace IisConfigurationTool.Config
                     SiteName = "SmarterStats",
                     DefaultPort = 9999,
                     Hostname = "",
+                    PathValidationDetails = new PathValidationDetails { FileArray = new[] { @"Interface\output\site.js", @"Interface\output\all.min.css", @"Interface\app\root\main.html" } },
                 };
             }
         }
