@@ -743,8 +743,11 @@ namespace ZenveTo
                     // Moves the site already detected for this product to the top of the list so
                     // it can be preselected.
                     var knownSite = currentSites.FirstOrDefault(x => string.Equals(x.Name, foundSite));
-                    currentSites.Remove(knownSite);
-                    currentSites.Insert(0, knownSite);
+                    if (knownSite != null)
+                    {
+                        currentSites.Remove(knownSite);
+                        currentSites.Insert(0, knownSite);
+                    }
                 }
 
                 // Each entry is the site name joined directly to its application path, e.g. "Site"
@@ -803,7 +806,7 @@ namespace ZenveTo
             {
                 // Waits for the async work here. Its exceptions arrive wrapped and are caught
                 // below.
-                var result = PerformIISActions(productType, action, foundSite, selectedExistingSite, inputSiteName, inputHostName, inputPort, inputIpAddress, inputFilePath, appDir).Result;
+                var result = PerformIISActions(productType, action, foundSite, selectedExistingSite, inputSiteName, inputHostName, inputPort, inputIpAddress, inputFilePath, appDir, session).Result;
                 return result;
             }
             catch (Exception ex)

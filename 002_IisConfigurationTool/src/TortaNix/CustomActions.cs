@@ -10,7 +10,7 @@ using EvbeDex.License;
 using EvbeDex.License.Activation;
 using System.Net;
 using Newtonsoft.Json;
-using TortaNix.Models;
+using ZenveTo.Models;
 using RegistryHive = Microsoft.Win32.RegistryHive;
 using RegistryKey = Microsoft.Win32.RegistryKey;
 using RegistryValueKind = Microsoft.Win32.RegistryValueKind;
@@ -740,9 +740,10 @@ namespace TortaNix {
             }
 
             session.SetProperty("AI_LISTBOX_DATA", "LISTBOX_IISWEBSITES|" + siteLine);
+            session.DoAction("PopulateListBox");
 
-            // After a write, the property reads back as "SUCCESS" when the listbox was filled. Any
-            // other value is treated as failure, and the default selection is then not set.
+            // PopulateListBox writes "SUCCESS" back into the property when the listbox was filled.
+            // Any other value is treated as failure, and the default selection is then not set.
             if (string.Equals(session.GetProperty("AI_LISTBOX_DATA"), "SUCCESS", StringComparison.InvariantCultureIgnoreCase)) {
                 if (!string.IsNullOrWhiteSpace(foundSite)) {
                     session.SetProperty("LISTBOX_IISWEBSITES", foundSite);
@@ -754,7 +755,7 @@ namespace TortaNix {
 
         /// <summary>
         /// Data holds ten '|'-separated fields in a fixed order. Fewer than ten throws before the
-        /// try block. The session is not passed on, so PerformIISActions logs nothing here.
+        /// try block.
         /// </summary>
         public static int IisInstallAction(string aMsiHandle) {
             MsiSession session = new MsiSession(aMsiHandle);
@@ -779,7 +780,7 @@ namespace TortaNix {
             try {
                 // Blocks on the async work, because custom action entry points are synchronous.
                 var actionResult = PerformIISActions(productName, action, foundSite, selectedExistingSite,
-                    inputSiteName, inputHostName, inputPort, inputIpAddress, inputFilePath, appDir).Result;
+                    inputSiteName, inputHostName, inputPort, inputIpAddress, inputFilePath, appDir, session).Result;
                 return (int)actionResult;
             } catch (Exception ex) {
                 session.Log("Exception finding IIS sites. Exception: " + ex.Message, MsiSession.InstallMessage.ERROR);
