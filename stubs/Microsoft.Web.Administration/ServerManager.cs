@@ -56,7 +56,7 @@ namespace Microsoft.Web.Administration
         /// <summary>Opens the section under the location element for locationPath.</summary>
         public ConfigurationSection GetSection(string sectionPath, string locationPath)
         {
-            var location = _root.Elements("location").FirstOrDefault(l => (string)l.Attribute("path") == locationPath);
+            var location = ConfigurationElement.Find(_root, "location", "path", locationPath);
             if (location == null)
             {
                 location = new XElement("location", new XAttribute("path", locationPath));
@@ -121,6 +121,9 @@ namespace Microsoft.Web.Administration
         }
 
         internal static XElement Descend(XElement parent, string path) => path.Split('/').Aggregate(parent, Child);
+
+        internal static XElement Find(XElement parent, string elementName, string attributeName, string value) =>
+            parent.Elements(elementName).FirstOrDefault(e => (string)e.Attribute(attributeName) == value);
     }
 
     public class ConfigurationAttribute
@@ -169,7 +172,11 @@ namespace Microsoft.Web.Administration
 
         public void Remove(T element) => element.Element.Remove();
 
-        internal T Find(string attributeName, string value) => this.FirstOrDefault(e => e.Element.Attribute(attributeName)?.Value == value);
+        internal T Find(string attributeName, string value)
+        {
+            var element = ConfigurationElement.Find(Parent, _itemName, attributeName, value);
+            return element == null ? null : _create(element);
+        }
 
         /// <summary>Adds a new item after the last existing one, ahead of any defaults element.</summary>
         internal T Insert(XElement element)
@@ -195,72 +202,53 @@ namespace Microsoft.Web.Administration
         public void Add(ConfigurationElement element) => Parent.Add(element.Element);
     }
 
-    public class SectionGroup
+    public class SectionGroup : ConfigurationElement
     {
-        private readonly XElement _element;
-
-        internal SectionGroup(XElement element) => _element = element;
-
-        public SectionGroupCollection SectionGroups => new SectionGroupCollection(_element);
-
-        public SectionDefinitionCollection Sections => new SectionDefinitionCollection(_element);
-    }
-
-    public class SectionGroupCollection
-    {
-        private readonly XElement _parent;
-
-        internal SectionGroupCollection(XElement parent) => _parent = parent;
-
-        public SectionGroup this[string name]
+        internal SectionGroup(XElement element) : base(element)
         {
-            get
-            {
-                var group = _parent.Elements("sectionGroup").FirstOrDefault(g => (string)g.Attribute("name") == name);
-                return group == null ? null : new SectionGroup(group);
-            }
-        }
-    }
-
-    public class SectionDefinitionCollection
-    {
-        private readonly XElement _parent;
-
-        internal SectionDefinitionCollection(XElement parent) => _parent = parent;
-
-        public SectionDefinition this[string name]
-        {
-            get
-            {
-                var section = _parent.Elements("section").FirstOrDefault(s => (string)s.Attribute("name") == name);
-                return section == null ? null : new SectionDefinition(section);
-            }
         }
 
-        public SectionDefinition Add(string name)
-        {
-            var section = new XElement("section", new XAttribute("name", name));
-            _parent.Add(section);
-            return new SectionDefinition(section);
-        }
+        public SectionGroupCollection SectionGroups => new SectionGroupCollection(Element);
+
+        public SectionDefinitionCollection Sections => new SectionDefinitionCollection(Element);
     }
 
-    public class SectionDefinition
+    public class SectionGroupCollection : ConfigurationElementCollectionBase<SectionGroup>
     {
-        private readonly XElement _element;
+        internal SectionGroupCollection(XElement parent) : base(parent, "sectionGroup", e => new SectionGroup(e))
+        {
+        }
 
-        internal SectionDefinition(XElement element) => _element = element;
+        public SectionGroup this[string name] => Find("name", name);
+    }
+
+    public class SectionDefinitionCollection : ConfigurationElementCollectionBase<SectionDefinition>
+    {
+        internal SectionDefinitionCollection(XElement parent) : base(parent, "section", e => new SectionDefinition(e))
+        {
+        }
+
+        public SectionDefinition this[string name] => Find("name", name);
+
+        public SectionDefinition Add(string name) => Insert(new XElement("section", new XAttribute("name", name)));
+    }
+
+    public class SectionDefinition : ConfigurationElement
+    {
+        internal SectionDefinition(XElement element) : base(element)
+        {
+        }
 
         public string OverrideModeDefault
         {
-            get => (string)_element.Attribute("overrideModeDefault");
-            set => _element.SetAttributeValue("overrideModeDefault", value);
+            get => GetString("overrideModeDefault", null);
+            set => SetAttributeValue("overrideModeDefault", value);
         }
 
         public string AllowDefinition
         {
-            get => (string)_element.Attribute("allowDefinition");
-            set => _element.SetAttributeValue("allowDefinition", value);
+            get => GetString("allowDefinition", null);
+            set => SetAttributeValue("allowDefinition", value);
         }
     }
 }

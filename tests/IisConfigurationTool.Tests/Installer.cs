@@ -1,9 +1,11 @@
 using System;
+using System.Collections.Generic;
 using System.Reflection;
 using System.Runtime.ExceptionServices;
 using System.Threading;
 using Microsoft.Deployment.WindowsInstaller;
 using TortaNix;
+using Xunit.Sdk;
 using ActionResult = TortaNix.ActionResult;
 
 namespace IisConfigurationTool.Tests
@@ -13,6 +15,12 @@ namespace IisConfigurationTool.Tests
     {
         ZenveTo,
         TortaNix
+    }
+
+    /// <summary>Runs a theory once for each form.</summary>
+    public sealed class BothFormsAttribute : DataAttribute
+    {
+        public override IEnumerable<object[]> GetData(MethodInfo testMethod) => new[] { new object[] { Form.ZenveTo }, new object[] { Form.TortaNix } };
     }
 
     /// <summary>

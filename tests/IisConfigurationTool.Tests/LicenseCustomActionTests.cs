@@ -44,9 +44,7 @@ namespace IisConfigurationTool.Tests
             return ((TortaNix.ActionResult)TortaNix.CustomActions.HandleActivationResult(new TortaNix.MsiSession(installer.Handle.ToString()), "SmarterMail", output, manual)).ToString();
         }
 
-        [Theory]
-        [InlineData(Form.ZenveTo)]
-        [InlineData(Form.TortaNix)]
+        [Theory, BothForms]
         public void HasLicense_FindsNoUsableLicense(Form form)
         {
             var installer = new Installer(form);
@@ -83,9 +81,7 @@ namespace IisConfigurationTool.Tests
             Assert.Equal((manualCode, manualError), (installer["LK_VALIDATE"], installer["LK_KEY_ERROR"]));
         }
 
-        [Theory]
-        [InlineData(Form.ZenveTo)]
-        [InlineData(Form.TortaNix)]
+        [Theory, BothForms]
         public void Activation_ChecksItsInputs(Form form)
         {
             var installer = new Installer(form);
@@ -101,9 +97,7 @@ namespace IisConfigurationTool.Tests
             Assert.Equal("3", installer["LK_VALIDATE"]);
         }
 
-        [Theory]
-        [InlineData(Form.ZenveTo)]
-        [InlineData(Form.TortaNix)]
+        [Theory, BothForms]
         public void SaveLicenseDetails_SavesWhatActivationLeft(Form form)
         {
             var installer = new Installer(form);
@@ -151,9 +145,7 @@ namespace IisConfigurationTool.Tests
             Assert.Equal((validate, error), (installer["LK_VALIDATE"], installer["LK_KEY_ERROR"]));
         }
 
-        [Theory]
-        [InlineData(Form.ZenveTo)]
-        [InlineData(Form.TortaNix)]
+        [Theory, BothForms]
         public void SearchForLicenseKey_FindsNoKeyAndClearsTheField(Form form)
         {
             var installer = new Installer(form) { ["LI_LICENSEKEY"] = "OLD-KEY" };

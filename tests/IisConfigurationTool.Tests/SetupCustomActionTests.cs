@@ -40,9 +40,7 @@ namespace IisConfigurationTool.Tests
             }
         }
 
-        [Theory]
-        [InlineData(Form.ZenveTo)]
-        [InlineData(Form.TortaNix)]
+        [Theory, BothForms]
         public void CheckInstalledDotnetVersion_ClearsTheNeedWhenARuntimeFits(Form form)
         {
             var installer = new Installer(form);
@@ -51,9 +49,7 @@ namespace IisConfigurationTool.Tests
             Assert.Equal("0", installer["NEEDS_HOSTING_BUNDLE"]);
         }
 
-        [Theory]
-        [InlineData(Form.ZenveTo)]
-        [InlineData(Form.TortaNix)]
+        [Theory, BothForms]
         public void CheckInstalledDotnetVersion_Rules(Form form)
         {
             var cases = new[]
@@ -92,9 +88,7 @@ namespace IisConfigurationTool.Tests
             Assert.Equal(("1", "1", "1"), (installer["NEEDS_HOSTING_BUNDLE"], installer["NEEDS_REWRITE_MODULE"], installer["NEEDS_ARR_MODULE"]));
         }
 
-        [Theory]
-        [InlineData(Form.ZenveTo)]
-        [InlineData(Form.TortaNix)]
+        [Theory, BothForms]
         public void GetBuildCode_CountsBuildDaysFrom2000(Form form)
         {
             var installer = new Installer(form);
@@ -104,9 +98,7 @@ namespace IisConfigurationTool.Tests
             Assert.Equal(installer.Failed, installer.Run("GetBuildCode"));
         }
 
-        [Theory]
-        [InlineData(Form.ZenveTo)]
-        [InlineData(Form.TortaNix)]
+        [Theory, BothForms]
         public void InstallActionMove17BetaFolders_MovesTheSettingsIntoTheInstall(Form form)
         {
             var programData = Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData);

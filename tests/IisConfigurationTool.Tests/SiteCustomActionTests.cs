@@ -9,9 +9,7 @@ namespace IisConfigurationTool.Tests
     {
         private const string MailPath = @"C:\Program Files (x86)\SmarterTools\SmarterMail\MRS";
 
-        [Theory]
-        [InlineData(Form.ZenveTo)]
-        [InlineData(Form.TortaNix)]
+        [Theory, BothForms]
         public void IisDetectionAndPreInstall(Form form)
         {
             var installer = new Installer(form);
@@ -27,9 +25,7 @@ namespace IisConfigurationTool.Tests
             Assert.Equal("Success", installer.Run("IISPreInstall"));
         }
 
-        [Theory]
-        [InlineData(Form.ZenveTo)]
-        [InlineData(Form.TortaNix)]
+        [Theory, BothForms]
         public void StopAndStartAppPool_ActOnEveryPoolServingTheInstall(Form form)
         {
             var sites = IisHost.Site("Mail", MailPath, pool: "Mail") + IisHost.Site("Webmail", MailPath + @"\webmail", "*:81:", "Webmail");
@@ -52,9 +48,7 @@ namespace IisConfigurationTool.Tests
             }
         }
 
-        [Theory]
-        [InlineData(Form.ZenveTo)]
-        [InlineData(Form.TortaNix)]
+        [Theory, BothForms]
         public void SetAvailableIpsToComboBox_OffersAllAddressesFirst(Form form)
         {
             var installer = new Installer(form);
@@ -64,9 +58,7 @@ namespace IisConfigurationTool.Tests
             Assert.Equal(form == Form.ZenveTo ? "SUCCESS" : "EC_IP|*|" + string.Join("|", Logic.SiteCreation.GetAvailableIps()), installer["AI_COMBOBOX_DATA"]);
         }
 
-        [Theory]
-        [InlineData(Form.ZenveTo)]
-        [InlineData(Form.TortaNix)]
+        [Theory, BothForms]
         public void IisCreationDefaultsSet_FillsTheProductsDefaults(Form form)
         {
             var installer = new Installer(form);
@@ -79,9 +71,7 @@ namespace IisConfigurationTool.Tests
             Assert.Equal(installer.Failed, installer.Run("IISCreationDefaultsSet"));
         }
 
-        [Theory]
-        [InlineData(Form.ZenveTo)]
-        [InlineData(Form.TortaNix)]
+        [Theory, BothForms]
         public void ValidateSiteSettingsNoIis_ChecksEachField(Form form)
         {
             var installer = new Installer(form);
@@ -103,9 +93,7 @@ namespace IisConfigurationTool.Tests
             }
         }
 
-        [Theory]
-        [InlineData(Form.ZenveTo)]
-        [InlineData(Form.TortaNix)]
+        [Theory, BothForms]
         public void ValidateSiteSettings_ReportsClashesWithIis(Form form)
         {
             var installer = new Installer(form);
@@ -130,9 +118,7 @@ namespace IisConfigurationTool.Tests
             Assert.Equal(("FAILED", "There was an error validating the above settings. Please double check all fields are correct."), (installer["VERIFY_SITE_RESULT"], installer["IIS_CREATE_ERROR_TEXT"]));
         }
 
-        [Theory]
-        [InlineData(Form.ZenveTo)]
-        [InlineData(Form.TortaNix)]
+        [Theory, BothForms]
         public void CheckForExistingSite_FindsTheProductsSite(Form form)
         {
             var installer = new Installer(form);
@@ -149,9 +135,7 @@ namespace IisConfigurationTool.Tests
             Assert.Equal(("", "IISCONFIG_CREATE"), (installer["FOUND_SITE"], installer["IISCONFIG_RBGROUP"]));
         }
 
-        [Theory]
-        [InlineData(Form.ZenveTo)]
-        [InlineData(Form.TortaNix)]
+        [Theory, BothForms]
         public void ListCurrentWebsites_FillsTheListWithTheFoundSiteFirst(Form form)
         {
             var withApp = @"<site name=""Portal"" id=""7""><application path=""/""><virtualDirectory path=""/"" physicalPath=""C:\portal"" /></application>
@@ -174,9 +158,7 @@ namespace IisConfigurationTool.Tests
             Assert.Equal("-1", noIis["FOUND_SITES_COUNT"]);
         }
 
-        [Theory]
-        [InlineData(Form.ZenveTo)]
-        [InlineData(Form.TortaNix)]
+        [Theory, BothForms]
         public void IisInstallAction_CreatesASite(Form form)
         {
             using (var host = new IisHost())
@@ -200,9 +182,7 @@ namespace IisConfigurationTool.Tests
             }
         }
 
-        [Theory]
-        [InlineData(Form.ZenveTo)]
-        [InlineData(Form.TortaNix)]
+        [Theory, BothForms]
         public void IisInstallAction_RepointsAnExistingSite(Form form)
         {
             using (var host = new IisHost(IisHost.DefaultSite + IisHost.Site("Mail", MailPath, "*:9998:", "Mail"), IisHost.DefaultPool + @"<add name=""Mail"" />"))
