@@ -11,8 +11,8 @@ using Newtonsoft.Json.Linq;
 namespace LicenseStandIn
 {
     /// <summary>
-    /// Why the stand-in refuses. Each set of result codes gives its own member for each reason
-    /// these values.
+    /// Why the stand-in refuses. Each set of result codes pins its member for each reason to these
+    /// values.
     /// </summary>
     public static class Refusals
     {
@@ -37,7 +37,7 @@ namespace LicenseStandIn
 
     public class LicenseValidation
     {
-        public bool Valid { get; internal set; }
+        public bool Valid { get; }
     }
 
     public class ActivationOutputs<TCode> where TCode : struct, Enum

@@ -96,8 +96,6 @@ namespace Microsoft.Web.Administration
         {
         }
 
-        public string Protocol => GetString("protocol", "");
-
         public string BindingInformation => GetString("bindingInformation", "");
 
         /// <summary>True for "ip:port:host" information, as http, https and ftp bindings have.</summary>
