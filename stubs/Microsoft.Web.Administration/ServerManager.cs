@@ -14,7 +14,7 @@ namespace Microsoft.Web.Administration
     public class ServerManager : IDisposable
     {
         private readonly string _path;
-        private readonly XDocument _document;
+        private XDocument _document;
 
         /// <summary>
         /// Reads applicationHost.config; throws when it is missing, as on a machine without IIS.
@@ -24,18 +24,25 @@ namespace Microsoft.Web.Administration
             _path = Path.Combine(Environment.GetEnvironmentVariable("windir") ?? "", "System32", "inetsrv", "config", "applicationHost.config");
             if (!File.Exists(_path))
                 throw new FileNotFoundException("IIS is not installed: applicationHost.config was not found.", _path);
-            _document = XDocument.Load(_path, LoadOptions.SetBaseUri);
         }
 
-        private XElement ApplicationHost => ConfigurationElement.Child(_document.Root, "system.applicationHost");
+        /// <summary>Read on first use, as IIS does, so it holds what other managers committed before.</summary>
+        private XDocument Document => _document ?? (_document = XDocument.Load(_path, LoadOptions.SetBaseUri));
+
+        private XElement ApplicationHost => ConfigurationElement.Child(Document.Root, "system.applicationHost");
 
         public SiteCollection Sites => new SiteCollection(ConfigurationElement.Child(ApplicationHost, "sites"));
 
         public ApplicationPoolCollection ApplicationPools => new ApplicationPoolCollection(ConfigurationElement.Child(ApplicationHost, "applicationPools"));
 
-        public Configuration GetApplicationHostConfiguration() => new Configuration(_document.Root);
+        public Configuration GetApplicationHostConfiguration() => new Configuration(Document.Root);
 
-        public void CommitChanges() => _document.Save(_path);
+        /// <summary>Saves the file. As in IIS, this manager's configuration is read only from then on.</summary>
+        public void CommitChanges()
+        {
+            Document.Save(_path);
+            Document.Changing += (sender, e) => throw new InvalidOperationException("The configuration was committed and is read only; use a new ServerManager to change it.");
+        }
 
         public void Dispose()
         {

@@ -31,9 +31,12 @@ namespace IisConfigurationTool.Logic
                 //Save the path change
                 sm.CommitChanges();
 
-                // Runs after the path commit on the same ServerManager, so the pool changes are
-                // committed separately and a pool failure cannot undo the path change.
-                VerifyAppPool(sm, siteSettings.SiteName);
+                // A committed ServerManager is read only, so the pool changes are made and
+                // committed on a new one, and a pool failure cannot undo the path change.
+                using (ServerManager poolManager = new ServerManager())
+                {
+                    VerifyAppPool(poolManager, siteSettings.SiteName);
+                }
             }
             //Make a launch icon
             var launchUrl = siteSettings.GetLaunchUrl();

@@ -126,8 +126,10 @@ namespace IisConfigurationTool.Logic
                     {
                         return new SiteResult { Success = false, Message = "A site with this name already exists" };
                     }
-                    // Reuses a pool of the same name if present and overwrites its settings.
-                    var pool = CreateAppPool(sm, siteSettings);
+                    // Reuses a pool of the same name if present and overwrites its settings. It
+                    // commits on its own ServerManager, since a committed one is read only.
+                    using var poolManager = new ServerManager();
+                    var pool = CreateAppPool(poolManager, siteSettings);
                     if (pool == null)
                     {
                         return new SiteResult { Success = false, Message = "Unable to create Application Pool" };
