@@ -127,8 +127,8 @@ namespace Microsoft.Web.Administration
         {
         }
 
-        /// <summary>The application at path; "" is the root "/". Null when absent.</summary>
-        public Application this[string path] => Find("path", path == "" ? "/" : path);
+        /// <summary>The application at path, the root being "/". Null when absent.</summary>
+        public Application this[string path] => Find("path", path);
     }
 
     public class Application : ConfigurationElement

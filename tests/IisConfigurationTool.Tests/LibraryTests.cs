@@ -216,7 +216,7 @@ namespace IisConfigurationTool.Tests
 
                 using (var sm = new ServerManager())
                 {
-                    Assert.Equal(@"C:\new\MRS", sm.Sites["Mail"].Applications[""].VirtualDirectories["/"].PhysicalPath);
+                    Assert.Equal(@"C:\new\MRS", sm.Sites["Mail"].Applications["/"].VirtualDirectories["/"].PhysicalPath);
                     var pool = sm.ApplicationPools["Mail"];
                     Assert.Equal(("", ManagedPipelineMode.Integrated, StartMode.AlwaysRunning, ProcessModelIdentityType.NetworkService),
                         (pool.ManagedRuntimeVersion, pool.ManagedPipelineMode, pool.StartMode, pool.ProcessModel.IdentityType));

@@ -22,9 +22,9 @@ namespace IisConfigurationTool.Logic
             using (ServerManager sm = new ServerManager())
             {
                 Site testSite = sm.Sites[siteSettings.SiteName];
-                // A null application name maps to the empty key, so the site's root application is
-                // the one repointed.
-                Application testApp = testSite.Applications[application ?? ""];
+                // A null application name stands for the site's root application, whose path is
+                // "/", so that is the one repointed.
+                Application testApp = testSite.Applications[application ?? "/"];
                 //actually set the path.
                 testApp.VirtualDirectories["/"].PhysicalPath = installPath;
 

@@ -145,8 +145,8 @@ namespace IisConfigurationTool.Logic
                     current.Port = bind.First().EndPoint.Port.ToString();
 
 
-                    // A null application means the site root, looked up here with an empty key.
-                    Application app = site.Applications[siteApplication ?? ""];
+                    // A null application means the site root, whose path is "/".
+                    Application app = site.Applications[siteApplication ?? "/"];
 
                     current.InstallPath = app.VirtualDirectories["/"].PhysicalPath;
                 }
