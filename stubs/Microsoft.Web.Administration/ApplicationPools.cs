@@ -2,6 +2,7 @@
 // system.applicationHost/applicationPools. See ServerManager.cs.
 using System;
 using System.Collections.Concurrent;
+using System.Runtime.InteropServices;
 using System.Xml.Linq;
 
 namespace Microsoft.Web.Administration
@@ -89,7 +90,10 @@ namespace Microsoft.Web.Administration
 
         public ObjectState Start() => RuntimeStates[RuntimeKey] = ObjectState.Started;
 
-        public ObjectState Stop() => RuntimeStates[RuntimeKey] = ObjectState.Stopped;
+        /// <summary>Throws on a stopped pool, as IIS does (ERROR_SERVICE_NOT_ACTIVE).</summary>
+        public ObjectState Stop() => State == ObjectState.Stopped
+            ? throw new COMException("The service has not been started.", unchecked((int)0x80070426))
+            : RuntimeStates[RuntimeKey] = ObjectState.Stopped;
 
         private string RuntimeKey => Element.Document?.BaseUri + "|" + Name;
     }

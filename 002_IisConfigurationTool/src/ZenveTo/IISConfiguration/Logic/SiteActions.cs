@@ -106,7 +106,11 @@ public static async Task RecycleSelectedAppPoolsByName(IEnumerable<string> appPo
         {
             var sw = new System.Diagnostics.Stopwatch();
             sw.Start();
-            appPool.Stop();
+            // Stopping a pool that is already stopped throws, so only a running one is stopped.
+            if (appPool.State != ObjectState.Stopped)
+            {
+                appPool.Stop();
+            }
             // State is read again on each pass because Stop only requests the change.
             while (appPool.State != ObjectState.Stopped && sw.Elapsed < TimeSpan.FromMinutes(2))
             {
