@@ -129,8 +129,8 @@ namespace IisConfigurationTool.Tests
         [Fact]
         public void CheckForExistingSite_FindsTheProductsSite()
         {
-            var nested = @"<site name=""Portal"" id=""7""><application path=""/""><virtualDirectory path=""/"" physicalPath=""C:\portal"" />
-                             <virtualDirectory path=""/stats"" physicalPath=""D:\SmarterStats\MRS"" /></application></site>";
+            var nested = @"<site name=""Portal"" id=""7""><application path=""/""><virtualDirectory path=""/"" physicalPath=""C:\portal"" /></application>
+                             <application path=""/stats""><virtualDirectory path=""/"" physicalPath=""D:\SmarterStats\MRS"" /></application></site>";
             using (new IisHost(IisHost.DefaultSite + IisHost.Site("Mail", MailPath) + nested))
             {
                 Assert.Equal("Mail", SiteDetection.CheckForExistingSite(ProductType.SmarterMail, out var error));

@@ -66,11 +66,11 @@ namespace IisConfigurationTool.Logic
                             if (vd != null)
                             {
                                 string siteName = site.Name;
-                                // A root directory gives just the site name; a nested one is
+                                // A root application gives just the site name; a nested one is
                                 // appended, e.g. "Default Web Site" plus "/mail" gives "Default
                                 // Web Site/mail".
-                                if (!string.IsNullOrEmpty(vd.Path) && vd.Path != "/")
-                                    siteName += vd.Path;
+                                if (!string.IsNullOrEmpty(app.Path) && app.Path != "/")
+                                    siteName += app.Path;
 
                                 return siteName;
                             }
