@@ -115,14 +115,17 @@ namespace IisConfigurationTool.Tests
                 Directory.CreateDirectory(moved);
                 Assert.Equal(installer.Failed, installer.Run("InstallActionMove17BetaFolders", data));
                 Directory.CreateDirectory(Path.Combine(old, "Domains"));
-                Directory.CreateDirectory(root);
+                Directory.CreateDirectory(Path.Combine(root, "SmarterTrack"));
+                File.WriteAllText(Path.Combine(root, "SmarterTrack", "license.json"), "{}");
                 File.WriteAllText(Path.Combine(old, "settings.json"), "{}");
                 File.WriteAllText(Path.Combine(old, "Domains", "example.com.json"), "{}");
                 Assert.Equal(installer.Failed, installer.Run("InstallActionMove17BetaFolders", "SmarterTrack|" + installDir));
 
                 Assert.Equal("Success", installer.Run("InstallActionMove17BetaFolders", data));
                 Assert.True(File.Exists(Path.Combine(moved, "settings.json")) && File.Exists(Path.Combine(moved, "Domains", "example.com.json")));
-                Assert.False(Directory.Exists(root));
+                // Only the copied folder goes; other products' data beside it stays.
+                Assert.False(Directory.Exists(old));
+                Assert.True(File.Exists(Path.Combine(root, "SmarterTrack", "license.json")));
 
                 // Settings already in the install are never overwritten.
                 Directory.CreateDirectory(old);
@@ -132,7 +135,6 @@ namespace IisConfigurationTool.Tests
 
                 // A copy that meets an existing file keeps the old folder.
                 File.Delete(Path.Combine(moved, "settings.json"));
-                Directory.CreateDirectory(root);
                 File.WriteAllText(Path.Combine(old, "extra.json"), "{}");
                 File.WriteAllText(Path.Combine(moved, "extra.json"), "{}");
                 Assert.Equal(form == Form.ZenveTo ? "Failure" : "NotExecuted", installer.Run("InstallActionMove17BetaFolders", data));

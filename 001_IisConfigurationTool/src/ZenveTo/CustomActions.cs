@@ -294,9 +294,9 @@ namespace ZenveTo
             // Delete old folder after we are done
             try
             {
-                // The whole parent folder under ProgramData is removed, and only after every file
-                // was copied.
-                DeleteDirectory(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), @"SmarterTools"));
+                // Only the copied folder is removed, and only after every file was copied; other
+                // products' data beside it under ProgramData stays.
+                DeleteDirectory(oldInstallDir);
             }
             catch (Exception)
             {

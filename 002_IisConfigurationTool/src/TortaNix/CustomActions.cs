@@ -263,9 +263,9 @@ namespace TortaNix {
             }
 
             try {
-                // Deletes the whole EvbeDex folder under ProgramData, not just the SmarterMail
-                // subfolder that was copied.
-                DeleteDirectory(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "EvbeDex"));
+                // Deletes only the SmarterMail subfolder that was copied, not the rest of the
+                // EvbeDex folder under ProgramData.
+                DeleteDirectory(srcPath);
             } catch (Exception) {
                 return (int)ActionResult.NotExecuted;
             }
