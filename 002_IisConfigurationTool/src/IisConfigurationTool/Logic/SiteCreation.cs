@@ -266,7 +266,7 @@ namespace IisConfigurationTool.Logic
 
                 try
                 {
-                    request.GetResponse();
+                    request.GetResponse().Dispose();
                 }
                 catch (WebException)
                 {
