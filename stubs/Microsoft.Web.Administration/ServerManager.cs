@@ -17,7 +17,7 @@ namespace Microsoft.Web.Administration
         private XDocument _document;
 
         /// <summary>
-        /// Reads applicationHost.config; throws when it is missing, as on a machine without IIS.
+        /// Finds applicationHost.config; throws when it is missing, as on a machine without IIS.
         /// </summary>
         public ServerManager()
         {
