@@ -331,7 +331,7 @@ namespace IisConfigurationTool.Logic
             try
             {
                 var folderPath = Path.Combine(path, "App_Data");
-                NTFSPermissions.AddPermissionsToDirectory(folderPath, new SecurityIdentifier("S-1-5-20"),
+                NTFSPermissions.AddPermissionsToDirectory(folderPath, new SecurityIdentifier(NTFSPermissions.SID_NetworkService),
                     FileSystemRights.ListDirectory | FileSystemRights.CreateFiles | FileSystemRights.AppendData |
                     FileSystemRights.ReadExtendedAttributes | FileSystemRights.WriteExtendedAttributes |
                     FileSystemRights.ExecuteFile | FileSystemRights.DeleteSubdirectoriesAndFiles |
