@@ -152,9 +152,9 @@ namespace TortaNix {
             try {
                 var siteData = SplitSiteIntoParts(customData);
                 var site = IisConfigurationTool.Logic.SiteDetection.UseExistingSite(siteData.siteName, siteData.application);
-                var foundApppools = SiteActions.FindAllAppPoolsContainingInstallDir(site.InstallPath);
+                var foundAppPools = SiteActions.FindAllAppPoolsContainingInstallDir(site.InstallPath);
                 using (ServerManager mgr = new ServerManager()) {
-                    foreach (var appPoolName in foundApppools) {
+                    foreach (var appPoolName in foundAppPools) {
                         // Pool names come from a separate lookup, so a name missing from this
                         // manager is skipped rather than failing.
                         var appPool = mgr.ApplicationPools.FirstOrDefault(x => x.Name == appPoolName);
@@ -182,9 +182,9 @@ namespace TortaNix {
             try {
                 var siteData = SplitSiteIntoParts(customData);
                 var site = IisConfigurationTool.Logic.SiteDetection.UseExistingSite(siteData.siteName, siteData.application);
-                var foundApppools = SiteActions.FindAllAppPoolsContainingInstallDir(site.InstallPath);
+                var foundAppPools = SiteActions.FindAllAppPoolsContainingInstallDir(site.InstallPath);
                 using (ServerManager mgr = new ServerManager()) {
-                    foreach (var appPoolName in foundApppools) {
+                    foreach (var appPoolName in foundAppPools) {
                         var appPool = mgr.ApplicationPools.FirstOrDefault(x => x.Name == appPoolName);
                         if (appPool != null)
                             SiteActions.StartAppPool(appPool).GetAwaiter().GetResult();
@@ -1058,36 +1058,36 @@ namespace TortaNix {
                 UseShellExecute = false,
                 CreateNoWindow = true,
             };
-            var awaitingOutput = "";
+            var listOutput = "";
             try {
                 using (Process process = new Process()) {
                     process.StartInfo = startInfo;
                     process.Start();
 
-                    awaitingOutput = process.StandardOutput.ReadToEnd();
+                    listOutput = process.StandardOutput.ReadToEnd();
                     process.WaitForExit();
                 }
             } catch (Exception) {
             }
-            if (string.IsNullOrEmpty(awaitingOutput)) {
+            if (string.IsNullOrEmpty(listOutput)) {
                 startInfo.FileName = @"C:\Program Files\dotnet\dotnet.exe";
                 using (Process process = new Process()) {
                     process.StartInfo = startInfo;
                     process.Start();
 
-                    awaitingOutput = process.StandardOutput.ReadToEnd();
+                    listOutput = process.StandardOutput.ReadToEnd();
                     process.WaitForExit();
                 }
             }
 
-            if (string.IsNullOrEmpty(awaitingOutput)) {
+            if (string.IsNullOrEmpty(listOutput)) {
                 throw new Exception("Unable to find dotnet runtime");
             }
 
             var foundVersions = new List<Version>();
             // A line such as "Microsoft.AspNetCore.App 8.0.7 [C:\...]" yields 8.0.7. Trailing '\r'
             // does not matter, because the version is not the last segment.
-            foreach (var line in awaitingOutput.Split('\n').Where(x => x.StartsWith(dotnetType))) {
+            foreach (var line in listOutput.Split('\n').Where(x => x.StartsWith(dotnetType))) {
                 foreach (var segment in line.Split(' ')) {
                     if (Version.TryParse(segment, out var version)) {
                         foundVersions.Add(version);

@@ -21,12 +21,12 @@ namespace IisConfigurationTool.Logic
             //open up iis config file
             using (ServerManager sm = new ServerManager())
             {
-                Site testSite = sm.Sites[siteSettings.SiteName];
+                Site site = sm.Sites[siteSettings.SiteName];
                 // A null application name stands for the site's root application, whose path is
                 // "/", so that is the one repointed.
-                Application testApp = testSite.Applications[application ?? "/"];
+                Application app = site.Applications[application ?? "/"];
                 //actually set the path.
-                testApp.VirtualDirectories["/"].PhysicalPath = installPath;
+                app.VirtualDirectories["/"].PhysicalPath = installPath;
 
                 //Save the path change
                 sm.CommitChanges();

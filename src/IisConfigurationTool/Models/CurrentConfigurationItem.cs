@@ -28,24 +28,24 @@ namespace IisConfigurationTool.Models
 
         public static string GetLaunchUrl(string hostName, string port, string ip)
         {
-            string host;
+            string url;
             if (String.IsNullOrWhiteSpace(hostName))
             {
                 if (ip.Contains("*"))
                 {
-                    host = "http://localhost:" + port;
+                    url = "http://localhost:" + port;
                 }
                 else
                 {
-                    host = "http://" + ip + ":" + port;
+                    url = "http://" + ip + ":" + port;
                 }
             }
             else
             {
-                host = "http://" + hostName + ":" + port;
+                url = "http://" + hostName + ":" + port;
             }
 
-            return host;
+            return url;
         }
     }
 }

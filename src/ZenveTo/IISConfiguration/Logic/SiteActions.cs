@@ -12,7 +12,7 @@ namespace ZenveTo.IISConfiguration.Logic
         /// Returns the distinct pool names of every application whose virtual directories have a
         /// physical path containing the given text, compared case-insensitively.
         /// </summary>
-        public static List<string> FindAllAppPoolsContainingInstallDir(string installDetectionStr)
+        public static List<string> FindAllAppPoolsContainingInstallDir(string installDir)
         {
             var appPoolsToRecycle = new List<string>();
             using (var siteManager = new ServerManager())
@@ -35,7 +35,7 @@ namespace ZenveTo.IISConfiguration.Logic
 
                         // One matching virtual directory is enough to count the whole application.
                         var pathCheck = application.VirtualDirectories.FirstOrDefault(
-                            p => p.PhysicalPath.ToLower().Contains(installDetectionStr.ToLower()));
+                            p => p.PhysicalPath.ToLower().Contains(installDir.ToLower()));
                         if (pathCheck != null)
                         {
                             // Several applications can share a pool, so each name is added once to
