@@ -560,7 +560,7 @@ namespace TortaNix {
                     break;
             }
             if (config == null) {
-                return (int)ActionResult.Failure; ;
+                return (int)ActionResult.Failure;
             }
 
             session.SetProperty("EC_SITENAME", config.SiteName);

@@ -1248,11 +1248,7 @@ namespace ZenveTo
                 var listOutput = "";
                 try
                 {
-                    var p = new Process
-                    {
-                        StartInfo = processStartInfo
-                    };
-                    using (Process process = p)
+                    using (var process = new Process { StartInfo = processStartInfo })
                     {
                         process.Start();
                         listOutput = process.StandardOutput.ReadToEnd();
@@ -1269,11 +1265,7 @@ namespace ZenveTo
                     // When dotnet cannot be started from PATH or prints nothing, the default
                     // install location is tried.
                     processStartInfo.FileName = @"C:\Program Files\dotnet\dotnet.exe";
-                    Process process = new Process
-                    {
-                        StartInfo = processStartInfo
-                    };
-                    using (process)
+                    using (var process = new Process { StartInfo = processStartInfo })
                     {
                         process.Start();
                         listOutput = process.StandardOutput.ReadToEnd();
@@ -1317,7 +1309,7 @@ namespace ZenveTo
             // Commands are joined with " ; " so they run one after another in a single PowerShell
             // session. They are placed inside a double-quoted -Command argument, so a command
             // containing double quotes would break the argument.
-            var command = $@"{string.Join(" ; ", commands)}";
+            var command = string.Join(" ; ", commands);
 
             var processStartInfo = new ProcessStartInfo
             {

@@ -204,8 +204,6 @@ namespace IisConfigurationTool.Logic
         {
             try
             {
-                var requestedPort = port;
-
                 using (var sm = new ServerManager())
                 {
                     if (CurrentSiteNames.Contains(siteName.ToLower()))
@@ -229,14 +227,14 @@ namespace IisConfigurationTool.Logic
 
                             // A wildcard request clashes with any binding on the same port,
                             // whatever its address.
-                            if (ipAddress == "*" && binding.EndPoint.Port == requestedPort)
+                            if (ipAddress == "*" && binding.EndPoint.Port == port)
                             {
                                 return (SiteCreationValidResult.BindingError_PORT, server.Name);
                             }
 
                             // Only an exact address text match counts, so a specific IP is not
                             // checked against existing "*" bindings on that port.
-                            if (binding.EndPoint.Address.ToString() == ipAddress && binding.EndPoint.Port == requestedPort)
+                            if (binding.EndPoint.Address.ToString() == ipAddress && binding.EndPoint.Port == port)
                             {
                                 return (SiteCreationValidResult.BindingError_IP_PORT, server.Name);
                             }

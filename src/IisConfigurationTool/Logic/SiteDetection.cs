@@ -137,8 +137,7 @@ namespace IisConfigurationTool.Logic
                     current.SiteName = site.Name;
 
                     BindingCollection bind = site.Bindings;
-                    current.BindingCount = (from p in bind
-                                            select p).Count();
+                    current.BindingCount = bind.Count;
 
                     current.IpAddress = bind.First().EndPoint.Address.ToString() == "0.0.0.0" ? "*" : bind.First().EndPoint.Address.ToString();
                     current.Hostname = bind.First().Host;
